@@ -17,12 +17,6 @@ namespace App_EngineSteer.Infra
             if (!args.Contains("--notice-running", StringComparer.OrdinalIgnoreCase)) return false;
 
             int ms = GetIntArg(args, "--ms", 2500);
-            // With explicit shutdown, closing the window alone does not end Run; the timer calls
-            // Shutdown.
-            var app = new System.Windows.Application
-            {
-                ShutdownMode = ShutdownMode.OnExplicitShutdown
-            };
 
             var win = new Window
             {
@@ -53,16 +47,15 @@ namespace App_EngineSteer.Infra
             {
                 timer.Stop();
                 try { win.Close(); } catch { }
-                try { app.Shutdown(); } catch { }
             };
 
             // The countdown starts only after the window is first drawn, so slow startup does not
             // shorten the visible time.
             win.ContentRendered += (_, __) => timer.Start();
 
-            // Blocks on this thread's dispatcher loop until Shutdown; the thread must be STA for
-            // WPF.
-            app.Run(win);
+            // Shown from the running App; blocks in a nested dispatcher loop until the timer closes
+            // the window, and the caller then shuts down.
+            win.ShowDialog();
 
             return true;
         }
