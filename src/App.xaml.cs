@@ -95,7 +95,7 @@ namespace App_EngineSteer
                 // for a manual start.
                 hasAnyKillMarker = Directory.Exists(App_EngineSteer.Infra.Paths.RootDir) &&
                     Directory.EnumerateFiles(App_EngineSteer.Infra.Paths.RootDir,
-                        Texts.kill_group_filenames, SearchOption.AllDirectories).Any();
+                        Config.name_kill_markers_group, SearchOption.AllDirectories).Any();
             }
             catch { }
 
