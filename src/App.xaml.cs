@@ -289,7 +289,7 @@ namespace App_EngineSteer
         /// Teardown order: mutex release first so a respawn can start, then the services stop, then
         /// the logs flush, and finally a forced exit.
         /// </summary>
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             // 1) Always release the instance mutex first so a respawned GUI can start
             try { SingleInstance.Release(); } catch { }
@@ -302,7 +302,7 @@ namespace App_EngineSteer
                 {
                     // Background services get at most 10 s to stop before shutdown continues.
                     using var graceCts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                    await _host.StopAsync(graceCts.Token);
+                    _host.StopAsync(graceCts.Token).GetAwaiter().GetResult();
                 }
             }
             catch (Exception)
@@ -319,8 +319,8 @@ namespace App_EngineSteer
             }
             catch { }
 
-            // 4) Always flush logs quickly (use async to avoid UI deadlocks)
-            try { if (Log != null) await Log.ShutdownAsync(); } catch { }
+            // 4) Always flush logs quickly (waited on a pool thread, so the UI thread cannot deadlock)
+            try { if (Log != null) Task.Run(Log.ShutdownAsync).Wait(); } catch { }
 
             // 5) Let the framework finish its own teardown
             try { base.OnExit(e); } catch { }
