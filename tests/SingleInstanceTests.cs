@@ -16,5 +16,32 @@ namespace App_EngineSteer.Tests
             SingleInstance.Release();
             Assert.False(InstanceProbe.IsRunning(name));
         }
+
+        [Fact]
+        public void Ensure_refuses_while_another_holds_the_global_mutex()
+        {
+            var name = "App_EngineSteer_Test_" + Guid.NewGuid().ToString("N");
+            using var held = new ManualResetEventSlim();
+            using var done = new ManualResetEventSlim();
+            var holder = new Thread(() =>
+            {
+                using var other = new Mutex(true, @"Global\" + name);
+                held.Set();
+                done.Wait();
+                other.ReleaseMutex();
+            });
+            holder.Start();
+            held.Wait();
+            try
+            {
+                Assert.False(SingleInstance.Ensure(name, false, 0));
+            }
+            finally
+            {
+                SingleInstance.Release();
+                done.Set();
+                holder.Join();
+            }
+        }
     }
 }

@@ -33,12 +33,12 @@ namespace App_EngineSteer.Infra
             var localName = @"Local\" + uniqueName;
 
             // 1) Try to grab Global
-            if (TryAcquire(globalName, waitMsIfBusy)) return true;
+            if (TryAcquire(globalName, waitMsIfBusy, out var globalBusy)) return true;
 
-            // 2) Fallback to Local if Global failed (no perms / 000000005 / etc.)
-            if (TryAcquire(localName, waitMsIfBusy)) return true;
+            // 2) Fallback to Local if Global failed (no perms / 000000005 / etc.), not when another instance holds it
+            if (!globalBusy && TryAcquire(localName, waitMsIfBusy, out _)) return true;
 
-            // Reached only when both names are held by another process or could not be opened.
+            // Reached when Global is held by another instance, or when neither name could be taken.
             if (showDialogIfRunning)
                 TryShowNotice();
 
@@ -66,9 +66,10 @@ namespace App_EngineSteer.Infra
 
         // --- internals ---
 
-        private static bool TryAcquire(string name, int waitMsIfBusy)
+        private static bool TryAcquire(string name, int waitMsIfBusy, out bool busy)
         {
             bool createdNew = false;
+            busy = false;
             try
             {
                 // With initiallyOwned set, ownership is granted only when createdNew comes back
@@ -89,8 +90,8 @@ namespace App_EngineSteer.Infra
                         _weOwn = true;
                         return true;
                     }
-                    // Disposing here clears _mutex, so the Local attempt that follows starts from
-                    // a clean state.
+                    // Disposing here clears _mutex; busy tells Ensure not to fall back to Local.
+                    busy = true;
                     SafeDispose();
                     return false;
                 }
