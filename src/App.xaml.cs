@@ -115,7 +115,6 @@ namespace App_EngineSteer
                     // (helps if you had just closed it moments before)
                     InstanceProbe.WaitUntilNotRunning(Config.name_singleton_logical, TimeSpan.FromSeconds(6));
                     Markers.DeleteKillMarkersSafe();
-                    Log?.Info("Manual/IDE start: cleared kill_* markers.");
                 }
 
                 try { Restart.ClearFlag(); } catch { }
@@ -146,6 +145,8 @@ namespace App_EngineSteer
             Log.Msg("===========================");
             Log.Msg("");
             Log.Info("Singleton acquired by GUI.");
+            // Logged here because the manual-start cleanup above runs before the logger exists.
+            if (isManualStart && hasAnyKillMarker) Log.Info("Manual/IDE start: cleared kill_* markers.");
             Log.Msg("");
 
             // ===== START BACKGROUND HOST (always-on loop) =====
@@ -194,16 +195,16 @@ namespace App_EngineSteer
                 if (!Markers.HasAnyKillMarker())
                 {
                     KeepAliveHelper.Spawn(Config.name_singleton_logical, Paths.RootDir, 1500, 1000);
+                    Log.Info("Keepalive helper spawned");
                 }
                 else
                 {
                     App.Log.Info("kill_* present → NOT spawning keepalive this run.");
                 }
-                Log.Info("Keepalive helper spawned");
             }
 
-            // Manual start + kill armed → clean up later, then spawn keepalive.
-            if (isManualStart && hasAnyKillMarker)
+            // Manual start + kill still armed after the cleanup above → clean up later, then spawn keepalive.
+            if (isManualStart && Markers.HasAnyKillMarker())
             {
                 Log.Info("Manual/IDE start + kill_* found → cleanup in 20s, then spawn keepalive.");
                 // Delayed by Config.sleep_delay_kill_files_delete (20 s) so the watchers can see
@@ -225,13 +226,6 @@ namespace App_EngineSteer
             Log.Msg("");
             Log.Info("App started");
             Log.Msg("");
-
-            // spawn ONLY if no kill markers; otherwise this run is a one-shot doomed instance
-            if (!isKeepAlive && !Markers.HasAnyKillMarker())
-            {
-                KeepAliveHelper.Spawn(Config.name_singleton_logical, Paths.RootDir, 1500, 1000);
-                Log.Info("Keepalive helper spawned");
-            }
 
             // ===== UI AFTER BOOTSTRAP =====
             SplashWindow _splash = null;
