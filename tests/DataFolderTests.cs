@@ -48,6 +48,19 @@ namespace App_EngineSteer.Tests
             Assert.Contains("[ERROR] error line :: System.InvalidOperationException: boom", text);
         }
 
+        [Fact]
+        public async Task Logger_shutdown_writes_every_queued_line_first()
+        {
+            var file = Path.Combine(Paths.LogDir, $"Log_App_EngineSteer_{DateTime.Now:yyyyMMdd}.txt");
+            _created.Add(file);
+            var log = new Logger();
+            for (int i = 1; i <= 200; i++) log.Info("queued line " + i);
+
+            await log.ShutdownAsync();
+
+            Assert.Contains("[INFO] queued line 200", ReadShared(file));
+        }
+
         private static string ReadShared(string path)
         {
             if (!File.Exists(path)) return "";

@@ -138,14 +138,14 @@ namespace App_EngineSteer.Infra
 
         /// <summary>
         /// Marks stopping first, so no new lines race with CompleteAdding, and then waits for the
-        /// loop to close the file.
+        /// loop to write the queued lines and close the file.
         /// </summary>
         public async Task ShutdownAsync()
         {
             _stopping = true;
-            _cts.Cancel();
             _queue.CompleteAdding();
             try { await _loop; } catch { }
+            _cts.Cancel();
         }
 
         public static string? CurrentLogFilePath => _currentLogFilePath;
