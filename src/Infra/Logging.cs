@@ -84,7 +84,7 @@ namespace App_EngineSteer.Infra
             {
                 try { await holder.Writer.FlushAsync(); } catch { }
                 // Only the writer is disposed here; the holder's own dispose is a no-op.
-                await holder.DisposeAsync();
+                await holder.Writer.DisposeAsync();
             }
         }
 
