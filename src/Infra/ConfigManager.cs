@@ -193,14 +193,14 @@ namespace App_EngineSteer.Infra
 
             // try invariant first (handles '.')
             if (double.TryParse(s,
-                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, // allows leading/trailing ws, sign, decimal, thousands, exponent
+                System.Globalization.NumberStyles.Float, // allows leading/trailing ws, sign, decimal, exponent; no thousands, so "12,5" is not read as 125
                 System.Globalization.CultureInfo.InvariantCulture,
                 out var v))
                 return v;
 
             // try current locale
             if (double.TryParse(s,
-                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.CurrentCulture,
                 out v))
                 return v;
