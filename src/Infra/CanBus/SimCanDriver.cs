@@ -522,11 +522,11 @@ namespace App_EngineSteer.Infra.CanBus
             {
                 _cmdDirPort = RandomGear();
                 _cmdDirStbd = RandomGear();
-            }
 
-            // Pick new commanded throttle based on current commanded gear
-            _cmdThrPort = RandomThrottleForGear(_cmdDirPort);
-            _cmdThrStbd = RandomThrottleForGear(_cmdDirStbd);
+                // Pick new commanded throttle based on current commanded gear
+                _cmdThrPort = RandomThrottleForGear(_cmdDirPort);
+                _cmdThrStbd = RandomThrottleForGear(_cmdDirStbd);
+            }
 
             // Actual direction/state catch up to commanded direction.
             _statDirPort = _cmdDirPort;
