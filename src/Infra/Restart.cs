@@ -70,6 +70,7 @@ namespace App_EngineSteer.Infra
                     Process p = null;
                     // GetProcessById throws once the process is gone, which ends the wait early.
                     try { p = Process.GetProcessById(oldPid); } catch { break; }
+                    using var owned = p;
                     if (p == null || p.HasExited) break;
 
                     if (p.WaitForExit(200)) break;
