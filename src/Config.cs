@@ -14,9 +14,8 @@ namespace App_EngineSteer
             // Falls back to C:\ when the base directory has no root.
             Drive = Path.GetPathRoot(AppContext.BaseDirectory) ?? @"C:\";
             var exeDir = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            // The leading backslash in dir_main_group makes Path.Combine drop the drive, so the
-            // path becomes rooted on the current drive, for example
-            // \Apps\App_EngineSteer_Group\App_EngineSteer.
+            // dir_main_group has no leading backslash, so Path.Combine keeps the drive, for example
+            // Z:\Apps\App_EngineSteer_Group\App_EngineSteer.
             MainDir = System.IO.Path.Combine(Drive, dir_main_group ?? "", name_app_enginesteer_short ?? "");
             RootDir = System.IO.Path.Combine(Drive, dir_main_group ?? "", name_app_enginesteer_short ?? "", Utils.Texts.word_data ?? "");
             DataDir = RootDir;
@@ -51,7 +50,7 @@ namespace App_EngineSteer
         /// The static constructor reads this field, so it relies on field initialisers having run
         /// before the constructor body, which C# guarantees.
         /// </summary>
-        public static readonly string dir_main_group = @"\Apps\App_EngineSteer_Group";
+        public static readonly string dir_main_group = @"Apps\App_EngineSteer_Group";
 
         public static string file_config_txt = Utils.Texts.file_config_txt;
         public static string name_app_enginesteer_short = "App_EngineSteer";
