@@ -95,7 +95,6 @@ namespace App_EngineSteer.Infra
             // recently.
             _currentLogFilePath = file;
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             // Opened for append with read sharing, so the file can be read while it is being
             // written.
             var fs = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Read);
