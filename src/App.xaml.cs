@@ -35,7 +35,7 @@ namespace App_EngineSteer
             var isManualStart = !isKeepAlive && !isWaitRestart;      // IDE/double-click
 
             // tidy any stale quit flag
-            try { if (File.Exists(App_EngineSteer.Infra.Paths.QuitFlag)) File.Delete(App_EngineSteer.Infra.Paths.QuitFlag); } catch { }
+            try { if (File.Exists(Paths.QuitFlag)) File.Delete(Paths.QuitFlag); } catch { }
             try
             {
                 var p = Paths.HeartbeatRestartStale;
@@ -85,7 +85,7 @@ namespace App_EngineSteer
             }
 
             // only now consider quit flags (so keepalive/waitrestart helpers aren't blocked)
-            try { if (File.Exists(App_EngineSteer.Infra.Paths.QuitFlag)) File.Delete(App_EngineSteer.Infra.Paths.QuitFlag); } catch { }
+            try { if (File.Exists(Paths.QuitFlag)) File.Delete(Paths.QuitFlag); } catch { }
 
             // SAME-DRIVE GATE: a non-manual start with kill armed is always blocked
             bool hasAnyKillMarker = false;
@@ -93,8 +93,8 @@ namespace App_EngineSteer
             {
                 // A second scan that also keeps the result, used later to schedule marker cleanup
                 // for a manual start.
-                hasAnyKillMarker = Directory.Exists(App_EngineSteer.Infra.Paths.RootDir) &&
-                    Directory.EnumerateFiles(App_EngineSteer.Infra.Paths.RootDir,
+                hasAnyKillMarker = Directory.Exists(Paths.RootDir) &&
+                    Directory.EnumerateFiles(Paths.RootDir,
                         Config.name_kill_markers_group, SearchOption.AllDirectories).Any();
             }
             catch { }
@@ -172,7 +172,7 @@ namespace App_EngineSteer
 
             AppDomain.CurrentDomain.UnhandledException += (_, ev) =>
             {
-                App.Log.Critical("AppDomain.UnhandledException", ev.ExceptionObject as System.Exception);
+                App.Log.Critical("AppDomain.UnhandledException", ev.ExceptionObject as Exception);
             };
             this.DispatcherUnhandledException += (_, ev) =>
             {
@@ -181,7 +181,7 @@ namespace App_EngineSteer
                 // exception.
                 ev.Handled = true; // keep alive
             };
-            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, ev) =>
+            TaskScheduler.UnobservedTaskException += (_, ev) =>
             {
                 App.Log.Critical("TaskScheduler.UnobservedTaskException", ev.Exception);
                 ev.SetObserved();
@@ -238,7 +238,7 @@ namespace App_EngineSteer
                 await Task.Yield();
                 // Keeps the splash up for about 1.5 s; a splash failure is only logged and the
                 // main window still opens.
-                await System.Threading.Tasks.Task.Delay(1500);
+                await Task.Delay(1500);
             }
             catch (Exception ex)
             {

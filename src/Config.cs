@@ -16,8 +16,8 @@ namespace App_EngineSteer
             var exeDir = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             // dir_main_group has no leading backslash, so Path.Combine keeps the drive, for example
             // Z:\Apps\App_EngineSteer_Group\App_EngineSteer.
-            MainDir = System.IO.Path.Combine(Drive, dir_main_group ?? "", name_app_enginesteer_short ?? "");
-            RootDir = System.IO.Path.Combine(Drive, dir_main_group ?? "", name_app_enginesteer_short ?? "", Utils.Texts.word_data ?? "");
+            MainDir = Path.Combine(Drive, dir_main_group ?? "", name_app_enginesteer_short ?? "");
+            RootDir = Path.Combine(Drive, dir_main_group ?? "", name_app_enginesteer_short ?? "", Utils.Texts.word_data ?? "");
             DataDir = RootDir;
             LogDir = RootDir;            // <- same directory
             HeartbeatDir = RootDir;      // <- same directory
@@ -26,17 +26,17 @@ namespace App_EngineSteer
             IoDir = RootDir;             // <- same directory
 
             // Example: App_EngineSteer_heartbeat.txt inside RootDir.
-            heartbeat_file = System.IO.Path.Combine(HeartbeatDir, name_app_enginesteer_short + "_" + name_heartbeat_postfix_txt);
-            heartbeat_freeze = System.IO.Path.Combine(HeartbeatDir,
+            heartbeat_file = Path.Combine(HeartbeatDir, name_app_enginesteer_short + "_" + name_heartbeat_postfix_txt);
+            heartbeat_freeze = Path.Combine(HeartbeatDir,
                 name_freeze_prefix + name_app_enginesteer_short + "_" + name_heartbeat_short_postfix_txt);
-            heartbeat_restart_stale = System.IO.Path.Combine(HeartbeatDir,
+            heartbeat_restart_stale = Path.Combine(HeartbeatDir,
                 name_restart_prefix + name_stale_heartbeat_postfix_txt);
 
             // single flags
-            restart_flag = System.IO.Path.Combine(RestartDir, name_restart_prefix + name_app_enginesteer_short + name_txt_postfix);
-            kill_flag = System.IO.Path.Combine(KillDir, name_kill_prefix + name_app_enginesteer_short + name_txt_postfix);
+            restart_flag = Path.Combine(RestartDir, name_restart_prefix + name_app_enginesteer_short + name_txt_postfix);
+            kill_flag = Path.Combine(KillDir, name_kill_prefix + name_app_enginesteer_short + name_txt_postfix);
 
-            sample_csv = System.IO.Path.Combine(IoDir, file_sample_csv ?? "");
+            sample_csv = Path.Combine(IoDir, file_sample_csv ?? "");
 
 
             // Creating the folder here means every member access brings the data folder into being

@@ -25,7 +25,7 @@ namespace App_EngineSteer.Infra
         private static readonly object _ioLock = new();
         // Parsed key/value pairs from the config file
         private static readonly Dictionary<string, string> _map
-            = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Resolved CAN endian for encode/decode paths.</summary>
         public static Endian CanEndian { get; private set; } = Endian.Little;
@@ -45,7 +45,7 @@ namespace App_EngineSteer.Infra
             // LOG: Confirm App_Resource folder path found.
             App.Log.Msg($"data_dir: [{_dataDir}]");
 
-            System.IO.Directory.CreateDirectory(_dataDir);
+            Directory.CreateDirectory(_dataDir);
 
             // A null file name becomes an empty one, which would point the path at the directory
             // itself.
@@ -193,15 +193,15 @@ namespace App_EngineSteer.Infra
 
             // try invariant first (handles '.')
             if (double.TryParse(s,
-                System.Globalization.NumberStyles.Float, // allows leading/trailing ws, sign, decimal, exponent; no thousands, so "12,5" is not read as 125
-                System.Globalization.CultureInfo.InvariantCulture,
+                NumberStyles.Float, // allows leading/trailing ws, sign, decimal, exponent; no thousands, so "12,5" is not read as 125
+                CultureInfo.InvariantCulture,
                 out var v))
                 return v;
 
             // try current locale
             if (double.TryParse(s,
-                System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.CurrentCulture,
+                NumberStyles.Float,
+                CultureInfo.CurrentCulture,
                 out v))
                 return v;
 
@@ -210,8 +210,8 @@ namespace App_EngineSteer.Infra
             // After the swap, a thousands comma becomes a dot, so "1,234.5" no longer parses on
             // this last try.
             if (double.TryParse(s,
-                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
-                System.Globalization.CultureInfo.InvariantCulture,
+                NumberStyles.Float | NumberStyles.AllowThousands,
+                CultureInfo.InvariantCulture,
                 out v))
                 return v;
 

@@ -8,7 +8,7 @@ namespace App_EngineSteer.Infra
     internal interface IAsyncService
     {
         string Name { get; }
-        System.Threading.Tasks.Task StartAsync(System.Threading.CancellationToken ct);
-        System.Threading.Tasks.Task StopAsync(System.Threading.CancellationToken ct);
+        Task StartAsync(CancellationToken ct);
+        Task StopAsync(CancellationToken ct);
     }
 }

@@ -37,8 +37,8 @@ namespace App_EngineSteer.Infra
         {
             try
             {
-                if (!System.IO.Directory.Exists(Paths.RootDir)) return false;
-                return System.IO.Directory.EnumerateFiles(Paths.RootDir, Config.name_kill_markers_group, System.IO.SearchOption.AllDirectories).Any();
+                if (!Directory.Exists(Paths.RootDir)) return false;
+                return Directory.EnumerateFiles(Paths.RootDir, Config.name_kill_markers_group, SearchOption.AllDirectories).Any();
             }
             catch { return false; }
         }

@@ -19,14 +19,14 @@ namespace App_EngineSteer.Infra
             {
                 // A null file name from Config becomes an empty one, so the path falls back to the
                 // root directory itself.
-                string flag = Path.Combine(App_EngineSteer.Infra.Paths.RootDir, Config.file_restart_now_txt ?? string.Empty);
+                string flag = Path.Combine(Paths.RootDir, Config.file_restart_now_txt ?? string.Empty);
                 // The directory must exist before WriteAllText, or the write throws and no flag is
                 // staged.
-                Directory.CreateDirectory(App_EngineSteer.Infra.Paths.RootDir);
+                Directory.CreateDirectory(Paths.RootDir);
                 File.WriteAllText(flag, DateTime.UtcNow.ToString("O"));
 
                 // Also mirror kill-app flag for your lifecycle
-                string kill = Path.Combine(App_EngineSteer.Infra.Paths.RootDir, Config.file_kill_app_txt ?? string.Empty);
+                string kill = Path.Combine(Paths.RootDir, Config.file_kill_app_txt ?? string.Empty);
                 // The kill flag is written only when absent, so an existing flag keeps its current
                 // contents.
                 if (!File.Exists(kill)) File.WriteAllText(kill, Utils.Texts.word_kill ?? string.Empty);

@@ -13,7 +13,7 @@ namespace App_EngineSteer.Infra.CanBus
         public byte[] Data { get; } // at most 8 bytes (truncated)
         public bool IsExtended { get; }
 
-        public CanFrame(int id, System.ReadOnlySpan<byte> data, bool isExtended = false)
+        public CanFrame(int id, ReadOnlySpan<byte> data, bool isExtended = false)
         {
             Id = id;
             IsExtended = isExtended;

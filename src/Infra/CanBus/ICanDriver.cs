@@ -13,7 +13,7 @@ namespace App_EngineSteer.Infra.CanBus
         /// thread.
         /// </summary>
         event Action<CanFrame> FrameReceived;
-        System.Threading.Tasks.Task StartAsync(System.Threading.CancellationToken ct);
-        System.Threading.Tasks.Task SendAsync(CanFrame frame, System.Threading.CancellationToken ct);
+        Task StartAsync(CancellationToken ct);
+        Task SendAsync(CanFrame frame, CancellationToken ct);
     }
 }

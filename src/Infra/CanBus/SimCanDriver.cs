@@ -101,7 +101,7 @@ namespace App_EngineSteer.Infra.CanBus
         }
 
         // Last known levels so 4B2 can “break ties” like real data showing both
-        private readonly System.Random _rnd = new System.Random();
+        private readonly Random _rnd = new Random();
         /// <summary>
         /// 0x7D is the neutral gear code; with it, RandomThrottleForGear gives throttle 0.
         /// </summary>
