@@ -68,10 +68,8 @@ namespace App_EngineSteer
             catch { }
 
             // Handle keepalive/waitrestart without UI
-            var handled =
-                // If keepalive: --from-keepalive; if waitrestart is in progress
-                KeepAliveHelper.HandleIfRequested(e.Args);
-            if (handled)
+            // If keepalive: --keepalive
+            if (KeepAliveHelper.HandleIfRequested(e.Args))
             {
                 Shutdown();
                 return;

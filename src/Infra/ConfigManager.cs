@@ -174,8 +174,7 @@ namespace App_EngineSteer.Infra
         /// </summary>
         public static double GetDouble(string key, double defaultValue = 0.0)
         {
-            var s = Get(key);
-            return ParseDoubleFlexible(s, defaultValue);
+            return ParseDoubleFlexible(Get(key), defaultValue);
         }
 
         /// <summary>

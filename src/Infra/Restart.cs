@@ -89,8 +89,7 @@ namespace App_EngineSteer.Infra
                 // One search pattern matches every marker file, so this check and ClearFlag always
                 // see the same set.
                 var pattern = Config.name_restart_markers_shortened_group ?? string.Empty;
-                var files = Directory.EnumerateFiles(Paths.RootDir, pattern, SearchOption.TopDirectoryOnly);
-                return files.Any();
+                return Directory.EnumerateFiles(Paths.RootDir, pattern, SearchOption.TopDirectoryOnly).Any();
             }
             catch { return false; }
         }

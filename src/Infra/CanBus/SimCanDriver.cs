@@ -274,8 +274,8 @@ namespace App_EngineSteer.Infra.CanBus
 
         private void RaiseFrame(int id, Span<byte> buf)
         {
-            // ToArray copies the stack buffer so the frame never refers to stack memory.
-            var frame = new CanFrame(id, new ReadOnlySpan<byte>(buf.ToArray()), false);
+            // CanFrame copies the bytes, so the frame never refers to the stack buffer.
+            var frame = new CanFrame(id, buf, false);
             try { FrameReceived?.Invoke(frame); } catch { }
         }
 
@@ -337,7 +337,7 @@ namespace App_EngineSteer.Infra.CanBus
             d[4] = controlling;
             d[5] = throttling;
 
-            return new CanFrame(ID_RX_SYS, new ReadOnlySpan<byte>(d));
+            return new CanFrame(ID_RX_SYS, d);
         }
 
         private CanFrame Make4B4FrameScenario1()
@@ -426,7 +426,7 @@ namespace App_EngineSteer.Infra.CanBus
             d[4] = controlling;
             d[5] = throttling;
 
-            return new CanFrame(ID_RX_SYS, new ReadOnlySpan<byte>(d));
+            return new CanFrame(ID_RX_SYS, d);
         }
 
         /// <summary>
@@ -573,7 +573,7 @@ namespace App_EngineSteer.Infra.CanBus
             // byte7 = STAT throttle (actual engine state)
             d[7] = _statThrStbd;
 
-            return new CanFrame(ID_RX_PROP, new ReadOnlySpan<byte>(d));
+            return new CanFrame(ID_RX_PROP, d);
         }
 
         /// <summary>
