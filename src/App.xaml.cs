@@ -286,7 +286,7 @@ namespace App_EngineSteer
             // 1) Always release the instance mutex first so a respawned GUI can start
             try { SingleInstance.Release(); } catch { }
 
-            // 2.3) Stop the background host (so watchers/heartbeat don’t fight shutdown)
+            // 2) Stop the background host (so watchers/heartbeat don’t fight shutdown)
             try
             {
                 _appCts?.Cancel();
