@@ -135,7 +135,7 @@ namespace App_EngineSteer.Infra
                 var psi = new ProcessStartInfo
                 {
                     FileName = exe,
-                    Arguments = "--notice-running --ms 3000",
+                    Arguments = $"--notice-running --ms {Config.sleep_messagebox_dialog}",
                     UseShellExecute = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
