@@ -226,11 +226,11 @@ namespace App_EngineSteer
             Log.Msg("");
 
             // ===== UI AFTER BOOTSTRAP =====
-            SplashWindow _splash = null;
+            SplashWindow splash = null;
             try
             {
-                _splash = new SplashWindow();
-                _splash.Show(); _splash.Activate();
+                splash = new SplashWindow();
+                splash.Show(); splash.Activate();
 
                 // Let first layout come up, then give ~1.5s of splash
                 await Task.Yield();
@@ -248,7 +248,7 @@ namespace App_EngineSteer
             win.Show(); win.Activate();
 
             // Now close the splash safely
-            try { _splash?.Close(); } catch { }
+            try { splash?.Close(); } catch { }
         }
 
         /// <summary>
