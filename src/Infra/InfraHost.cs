@@ -1,6 +1,4 @@
 using System;
-using App_EngineSteer;
-using App_EngineSteer.Infra;
 
 namespace App_EngineSteer.Infra
 {

@@ -1,8 +1,5 @@
 using System;
-using App_EngineSteer;
-using App_EngineSteer.Infra;
 using System.IO;
-using static Utils.Texts;
 
 namespace App_EngineSteer.Infra
 {
