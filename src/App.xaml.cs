@@ -89,11 +89,9 @@ namespace App_EngineSteer
             bool hasAnyKillMarker = false;
             try
             {
-                // A second scan that also keeps the result, used later to schedule marker cleanup
-                // for a manual start.
-                hasAnyKillMarker = Directory.Exists(Paths.RootDir) &&
-                    Directory.EnumerateFiles(Paths.RootDir,
-                        Config.name_kill_markers_group, SearchOption.AllDirectories).Any();
+                // A second scan that also keeps the result, used below for the manual-start
+                // cleanup and its log line.
+                hasAnyKillMarker = Markers.HasAnyKillMarker();
             }
             catch { }
 
@@ -107,7 +105,7 @@ namespace App_EngineSteer
             {
                 // A user start wins over kill markers: wait up to 6 s for any previous instance to
                 // release, then delete the markers.
-                if (Markers.HasAnyKillMarker())
+                if (hasAnyKillMarker)
                 {
                     // Give any previous Singleton a moment to die, then wipe kills
                     // (helps if you had just closed it moments before)
